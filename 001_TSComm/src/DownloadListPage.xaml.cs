@@ -528,7 +528,7 @@ namespace TSComm
 
                 _isSend = button.Equals(DeviceButton);
                 UploadLayout.IsVisible = _isSend;
-                btnReceive.IsVisible = !_isSend;
+                btnReceive.IsVisible = _isSend;
                 imgAddFile.IsVisible = false;
 
                 OnSelectedIndexChanged();

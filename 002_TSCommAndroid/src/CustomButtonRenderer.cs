@@ -10,6 +10,7 @@ using _OS = System.Environment;
 using Android.OS;
 using Android.App;
 
+[assembly: ExportRenderer(typeof(TSComm.CustomButton), typeof(TSComm.Android.CustomButtonRenderer))]
 namespace TSComm.Android
 {
     class CustomButtonRenderer : ButtonRenderer

@@ -5,6 +5,8 @@ using TSComm;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(CustomEntry), typeof(TSComm.Android.CustomEntryRenderer))]
+[assembly: ExportRenderer(typeof(CustomWebWiew), typeof(TSComm.Android.CustomWebViewRenderer))]
 namespace TSComm.Android
 {
     public class CustomEntryRenderer : EntryRenderer

@@ -17,6 +17,7 @@ using System.Text;
 using Android.Util;
 using Xamarin.Essentials;
 
+[assembly: Dependency(typeof(IBluetoothCommunication_Android))]
 namespace TSComm.Android
 {
     public class IBluetoothCommunication_Android : IBluetoothCommnucation

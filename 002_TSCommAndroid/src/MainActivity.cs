@@ -7,7 +7,6 @@ using Android.Views;
 using Android.Widget;
 using Android.OS;
 using Java.Interop;
-using Dropbox.CoreApi.Android;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using Plugin.NFC;

@@ -1,0 +1,74 @@
+using System;
+using System.Threading.Tasks;
+using Android.Content;
+using TSComm.Android;
+using Trimble.WebUI;
+using Xamarin.Forms;
+
+[assembly: Dependency(typeof(IBrimetoID_Android))]
+namespace TSComm.Android
+{
+    public class IBrimetoID_Android : IBrimetoID
+    {
+        private const string SESSION = "TIDSession";
+        string _endedSession;
+
+        ISharedPreferences GetPreferences()
+        {
+            return Xamarin.Forms.Forms.Context.GetSharedPreferences(IUserconfig_Android.PREFERENCES, FileCreationMode.Private);
+        }
+
+        // null on success, else the message
+        public async Task<string> Login(string email, string password)
+        {
+            try
+            {
+                string session = await WebUIHelper.SignInAsync(email, password);
+                GetPreferences().Edit().PutString(SESSION, session).Apply();
+                return null;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                return ex.Message;
+            }
+        }
+
+        // shows the sign-in page and completes when it is popped: null when signed in
+        public async Task<string> WebLogin()
+        {
+            var navigation = (NavigationPage)Application.Current.MainPage;
+            var page = new TIDLoginPage();
+            var popped = new TaskCompletionSource<bool>();
+            EventHandler<NavigationEventArgs> onPopped = (sender, e) =>
+            {
+                if (e.Page == page)
+                {
+                    popped.TrySetResult(true);
+                }
+            };
+            navigation.Popped += onPopped;
+            await navigation.PushAsync(page);
+            await popped.Task;
+            navigation.Popped -= onPopped;
+
+            return GetPreferences().GetString(SESSION, null) != null ? null : "Not signed in.";
+        }
+
+        // drops the kept session
+        public void Logout()
+        {
+            _endedSession = GetPreferences().GetString(SESSION, null);
+            GetPreferences().Edit().Remove(SESSION).Apply();
+        }
+
+        // ends the session at the service
+        public async Task WebLogout()
+        {
+            if (_endedSession != null)
+            {
+                await WebUIHelper.SignOutAsync(_endedSession);
+                _endedSession = null;
+            }
+        }
+    }
+}
