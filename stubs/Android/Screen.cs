@@ -286,8 +286,9 @@ namespace StandIn
                     }
                     return null;
                 case "nfc":
-                    var mac = args[1].Split(':').Select(h => Convert.ToByte(h, 16)).Reverse();
-                    var text = new byte[] { 2, (byte)'e', (byte)'n' }.Concat(Encoding.UTF8.GetBytes(args[0])).ToArray();
+                    var space = rest.LastIndexOf(' ');
+                    var mac = rest.Substring(space + 1).Split(':').Select(h => Convert.ToByte(h, 16)).Reverse();
+                    var text = new byte[] { 2, (byte)'e', (byte)'n' }.Concat(Encoding.UTF8.GetBytes(rest.Substring(0, space))).ToArray();
                     Phone.Top.NewIntent(new Android.Content.Intent(NfcAdapter.ActionNdefDiscovered).PutExtra(NfcAdapter.ExtraNdefMessages, new[]
                     {
                         new NdefRecord(NdefRecord.TnfWellKnown, Encoding.ASCII.GetBytes("T"), null, text),
