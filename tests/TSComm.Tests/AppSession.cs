@@ -55,7 +55,7 @@ namespace TSComm.Tests
 
         public void Do(string command) => _process.StandardInput.WriteLine(command);
 
-        /// <summary>The first screen printed since the last one expected that holds text; fails the test after the given time.</summary>
+        /// <summary>The first screen, from the last one expected on, that holds text; fails the test after the given time.</summary>
         public string Expect(string text, int seconds = 20)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -67,8 +67,8 @@ namespace TSComm.Tests
                 var end = at < 0 ? -1 : output.IndexOf("\n\n", at, StringComparison.Ordinal);
                 if (end >= 0)
                 {
-                    var start = output.LastIndexOf("\n\n", at, StringComparison.Ordinal) + 2;
-                    _seen = end;
+                    var before = output.LastIndexOf("\n\n", at, StringComparison.Ordinal);
+                    var start = _seen = before < 0 ? 0 : before + 2;
                     return output.Substring(start, end - start);
                 }
                 if (DateTime.Now > until) Assert.Fail("'" + text + "' not on the screen:\n" + output.Substring(_seen));
