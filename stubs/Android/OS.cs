@@ -10,6 +10,7 @@ namespace Android.OS
     {
         [ThreadStatic] static Looper _current;
         readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+        readonly BlockingCollection<Action> _front = new BlockingCollection<Action>();
         internal Thread Thread { get; private set; }
 
         public static Looper MainLooper { get; private set; }
@@ -24,8 +25,10 @@ namespace Android.OS
                 _current = looper;
                 SynchronizationContext.SetSynchronizationContext(new LooperContext(looper));
                 ready.Set();
-                foreach (var action in looper._queue.GetConsumingEnumerable())
+                var queues = new[] { looper._front, looper._queue };
+                while (true)
                 {
+                    BlockingCollection<Action>.TakeFromAny(queues, out var action);
                     try { action(); }
                     catch (Exception e) { onCrash(e); }
                 }
@@ -38,6 +41,9 @@ namespace Android.OS
         internal bool IsCurrentThread => Thread.CurrentThread == Thread;
 
         internal void Post(Action action) => _queue.Add(action);
+
+        /// <summary>Ahead of the queued messages, as the screen's frames and touches are on a phone.</summary>
+        internal void PostAtFront(Action action) => _front.Add(action);
 
         sealed class LooperContext : SynchronizationContext
         {

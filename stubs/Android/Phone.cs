@@ -77,7 +77,7 @@ namespace StandIn
         {
             if (Looper.MainLooper.IsCurrentThread) return f();
             var result = new TaskCompletionSource<T>();
-            Looper.MainLooper.Post(() => { try { result.SetResult(f()); } catch (Exception e) { result.SetException(e); } });
+            Looper.MainLooper.PostAtFront(() => { try { result.SetResult(f()); } catch (Exception e) { result.SetException(e); } });
             return result.Task.GetAwaiter().GetResult();
         }
 

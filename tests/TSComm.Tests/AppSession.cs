@@ -37,6 +37,11 @@ namespace TSComm.Tests
         }
 
         public string DataDir { get; }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
         public string Downloads => Directory.CreateDirectory(Path.Combine(DataDir, "files", "Download")).FullName;
 
         /// <summary>Allows the permissions, signs in and closes the first-start help page.</summary>
