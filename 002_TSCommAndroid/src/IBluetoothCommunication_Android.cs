@@ -895,6 +895,7 @@ namespace TSComm.Android
                     {
                         hdata = new HeaderReceiver();
                         lastReceivedHeaderTime = DateTime.Now;
+                        NextByteHeader = false;
                     }
                     else if (NextByteHeader)
                     {

@@ -15,7 +15,7 @@ namespace TSComm.Tests
             Port = FileTests.FreePort();
             var dir = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "total-station.sh"))) dir = Path.GetDirectoryName(dir);
-            _process = Process.Start(new ProcessStartInfo("bash", $"{Path.Combine(dir, "stubs", "total-station.sh")} {Port} {mode} {path}") { RedirectStandardError = true });
+            _process = Process.Start(new ProcessStartInfo("bash", $"{Path.Combine(dir, "stubs", "total-station.sh")} {Port} {mode} {path}"));
             Thread.Sleep(500);
         }
 
