@@ -105,7 +105,7 @@ namespace Android.Views
 
     public enum SoftInput { AdjustPan = 0x20 }
 
-    public enum LayerType { None = 0, Software = 1 }
+    public enum LayerType { Software = 1 }
 
     public class Window : Java.Lang.Object
     {

@@ -17,6 +17,7 @@ namespace Android.Bluetooth
         public const string ActionDiscoveryFinished = "android.bluetooth.adapter.action.DISCOVERY_FINISHED";
 
         static BluetoothAdapter _default;
+        int _discovery;
         bool _discovering;
 
         public static BluetoothAdapter DefaultAdapter
@@ -30,7 +31,6 @@ namespace Android.Bluetooth
         }
 
         public bool IsEnabled { get; internal set; }
-        public bool IsDiscovering => _discovering;
 
         internal static BluetoothDevice[] InRange => (Environment.GetEnvironmentVariable("ANDROID_BT_DEVICES") ?? string.Empty)
             .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
@@ -46,16 +46,17 @@ namespace Android.Bluetooth
         {
             if (!IsEnabled || _discovering) return false;
             _discovering = true;
+            var discovery = ++_discovery;
             Task.Run(async () =>
             {
                 foreach (var device in InRange)
                 {
                     await Task.Delay(300);
-                    if (!_discovering) return;
+                    if (discovery != _discovery) return;
                     Phone.Broadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, device));
                 }
                 await Task.Delay(300);
-                if (!_discovering) return;
+                if (discovery != _discovery) return;
                 _discovering = false;
                 Phone.Broadcast(new Intent(ActionDiscoveryFinished));
             });
@@ -66,6 +67,7 @@ namespace Android.Bluetooth
         {
             if (!_discovering) return false;
             _discovering = false;
+            _discovery++;
             Phone.Broadcast(new Intent(ActionDiscoveryFinished));
             return true;
         }
@@ -98,7 +100,6 @@ namespace Android.Bluetooth
 
         internal BluetoothSocket(BluetoothDevice device) { _device = device; }
 
-        public bool IsConnected => _client.Connected;
         public Stream InputStream => _client.GetStream();
         public Stream OutputStream => _client.GetStream();
 

@@ -146,7 +146,7 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges { Orientation = 0x80, ScreenSize = 0x400 }
 
-    public enum ScreenOrientation { Unspecified = -1, Portrait = 1 }
+    public enum ScreenOrientation { Portrait = 1 }
 
     public class PackageInfo : Java.Lang.Object
     {
@@ -202,7 +202,6 @@ namespace Android.Util
     {
         public float Density => 2f;
         public int WidthPixels => 720;
-        public int HeightPixels => 1280;
     }
 
     public static class Log

@@ -81,12 +81,6 @@ namespace Android.OS
             _looper.Post(() => HandleMessage(msg));
             return true;
         }
-
-        public bool Post(Action action)
-        {
-            _looper.Post(action);
-            return true;
-        }
     }
 
     public sealed class Message : Java.Lang.Object
@@ -101,7 +95,7 @@ namespace Android.OS
 
     public sealed class Bundle : Java.Lang.Object { }
 
-    public enum BuildVersionCodes { M = 23, Q = 29, R = 30 }
+    public enum BuildVersionCodes { M = 23, R = 30 }
 
     public static class Build
     {

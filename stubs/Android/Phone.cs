@@ -36,7 +36,6 @@ namespace StandIn
 
         public static Context Context { get; } = new Context();
         public static bool IsClosed { get; private set; }
-        public static Exception Crash { get; private set; }
 
         internal static readonly List<Activity> Activities = new List<Activity>();
         internal static readonly List<Dialog> Dialogs = new List<Dialog>();
@@ -151,7 +150,6 @@ namespace StandIn
         /// <summary>An exception that nothing caught on the main thread ends the app, as on a phone.</summary>
         internal static void Fatal(Exception e)
         {
-            Crash = e;
             Console.Error.WriteLine("FATAL EXCEPTION: main\n" + e);
             Close();
         }

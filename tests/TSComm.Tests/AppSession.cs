@@ -58,6 +58,17 @@ namespace TSComm.Tests
             return app;
         }
 
+        /// <summary>The data folder of a first start that signed in, then closed the app.</summary>
+        public static string FirstStartDone()
+        {
+            using (var app = SignedIn())
+            {
+                app.Do("quit");
+                app.Expect("(app closed)");
+                return app.DataDir;
+            }
+        }
+
         public void Do(string command) => _process.StandardInput.WriteLine(command);
 
         /// <summary>The first screen, from the last one expected on, that holds text; fails the test after the given time.</summary>

@@ -158,12 +158,7 @@ namespace TSComm.Tests
         {
             using (var station = new TotalStation("receive", Path.GetTempPath()))
             {
-                string dataDir;
-                using (var first = AppSession.SignedIn())
-                {
-                    dataDir = first.DataDir;
-                    first.Do("quit");
-                }
+                var dataDir = AppSession.FirstStartDone();
                 using (var app = new AppSession(dataDir, ("ANDROID_BT_DEVICES", station.Device("TS", Mac))))
                 {
                     app.Expect("== Total Station File Transfer ==");

@@ -10,13 +10,7 @@ namespace TSComm.Tests
         [Fact]
         public void FirstStartAsksPermissionSignsInAndShowsHelpThenNotAgain()
         {
-            string dataDir;
-            using (var app = AppSession.SignedIn())
-            {
-                dataDir = app.DataDir;
-                app.Do("quit");
-            }
-            using (var app = new AppSession(dataDir))
+            using (var app = new AppSession(AppSession.FirstStartDone()))
             {
                 var screen = app.Expect("== Total Station File Transfer ==");
                 Assert.Contains("menu: Bluetooth Connection | Help | Feedback | Sign out | About", screen);
@@ -58,12 +52,7 @@ namespace TSComm.Tests
         [Fact]
         public void SignInIsAskedAgainOnlyAfterThirtyDays()
         {
-            string dataDir;
-            using (var app = AppSession.SignedIn())
-            {
-                dataDir = app.DataDir;
-                app.Do("quit");
-            }
+            var dataDir = AppSession.FirstStartDone();
             var prefs = Path.Combine(dataDir, "shared_prefs", "TSComm.txt");
             foreach (var (days, signIn) in new[] { (29, false), (31, true) })
             {
