@@ -71,7 +71,9 @@ namespace TSComm.Tests
             {
                 File.WriteAllText(Path.Combine(app.Downloads, "taken.csv"), "x");
                 app.Do("tap btnReceive");
-                var received = app.Expect("entry entryFileName: job_").Split('\n').First(l => l.StartsWith("entry entryFileName")).Substring(21);
+                var screen = app.Expect("entry entryFileName: job_");
+                Assert.Contains("  background: #00000000", screen);
+                var received = screen.Split('\n').First(l => l.StartsWith("entry entryFileName")).Substring(21);
                 app.Do("type entryFileName");
                 app.Do("tap btnRenameOK");
                 app.Expect("Please enter a file name.");

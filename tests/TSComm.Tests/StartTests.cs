@@ -19,6 +19,18 @@ namespace TSComm.Tests
         }
 
         [Fact]
+        public void DisabledBluetoothIsAskedForUntilAllowed()
+        {
+            using (var app = new AppSession(null, ("ANDROID_BLUETOOTH", "off")))
+            {
+                app.Do("answer Allow");
+                app.Do("answer Deny");
+                app.Do("answer Allow");
+                app.Expect("== Sign in ==");
+            }
+        }
+
+        [Fact]
         public void SignInRefusesEmptyEmailAndWrongPasswordThenMenuSignsOutAndIn()
         {
             using (var app = new AppSession())
