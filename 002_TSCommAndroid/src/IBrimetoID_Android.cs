@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Android.Content;
 using TSComm.Android;
 using Trimble.WebUI;
 using Xamarin.Forms;
@@ -13,18 +12,13 @@ namespace TSComm.Android
         private const string SESSION = "TIDSession";
         string _endedSession;
 
-        ISharedPreferences GetPreferences()
-        {
-            return Xamarin.Forms.Forms.Context.GetSharedPreferences(IUserconfig_Android.PREFERENCES, FileCreationMode.Private);
-        }
-
         // null on success, else the message
         public async Task<string> Login(string email, string password)
         {
             try
             {
                 string session = await WebUIHelper.SignInAsync(email, password);
-                GetPreferences().Edit().PutString(SESSION, session).Apply();
+                IUserconfig_Android.GetPreferences().Edit().PutString(SESSION, session).Apply();
                 return null;
             }
             catch (UnauthorizedAccessException ex)
@@ -51,14 +45,14 @@ namespace TSComm.Android
             await popped.Task;
             navigation.Popped -= onPopped;
 
-            return GetPreferences().GetString(SESSION, null) != null ? null : "Not signed in.";
+            return IUserconfig_Android.GetPreferences().GetString(SESSION, null) != null ? null : "Not signed in.";
         }
 
         // drops the kept session
         public void Logout()
         {
-            _endedSession = GetPreferences().GetString(SESSION, null);
-            GetPreferences().Edit().Remove(SESSION).Apply();
+            _endedSession = IUserconfig_Android.GetPreferences().GetString(SESSION, null);
+            IUserconfig_Android.GetPreferences().Edit().Remove(SESSION).Apply();
         }
 
         // ends the session at the service

@@ -9,9 +9,9 @@ namespace TSComm.Android
 {
     public class IUserconfig_Android : IUserconfig
     {
-        public const string PREFERENCES = "TSComm";
+        private const string PREFERENCES = "TSComm";
 
-        ISharedPreferences GetPreferences()
+        internal static ISharedPreferences GetPreferences()
         {
             return Xamarin.Forms.Forms.Context.GetSharedPreferences(PREFERENCES, FileCreationMode.Private);
         }
