@@ -105,7 +105,6 @@ namespace TSComm.Tests
                 app.Do("refresh listView");
                 app.Do("select listView 0");
                 app.Do("answer Send to Totalstation");
-                app.Do("select listView 0");
                 app.Expect("0. TS");
                 app.Do("select listView 0");
                 app.Expect("Add from TS");
