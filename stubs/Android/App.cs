@@ -39,6 +39,7 @@ namespace Android.App
         public Window Window { get; } = new Window();
         public ScreenOrientation RequestedOrientation { get; set; }
         public Intent Intent { get; internal set; }
+        internal int Prompts;
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }

@@ -107,12 +107,10 @@ namespace StandIn
             var label = Context.PackageManager.GetApplicationLabel(null);
             if (intent.Action == BluetoothAdapter.ActionRequestEnable)
             {
-                from.Pause();
-                ShowDialog(null, label + " wants to turn on Bluetooth.", new[] { "Deny", "Allow" }, answer =>
+                Prompt(from, label + " wants to turn on Bluetooth.", answer =>
                 {
                     if (answer == "Allow") BluetoothAdapter.DefaultAdapter.IsEnabled = true;
                     from.ActivityResult(requestCode.Value, answer == "Allow" ? Result.Ok : Result.Canceled, null);
-                    from.Resume();
                 });
             }
             else if (intent.Action == Intent.ActionChooser)
@@ -164,12 +162,21 @@ namespace StandIn
         /// <summary>Asks on the screen; Allow grants those of the permissions that the manifest declares.</summary>
         internal static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
-            activity.Pause();
-            ShowDialog(null, "Allow " + Context.PackageManager.GetApplicationLabel(null) + " to use storage, location and Bluetooth?", new[] { "Deny", "Allow" }, answer =>
+            Prompt(activity, "Allow " + Context.PackageManager.GetApplicationLabel(null) + " to use storage, location and Bluetooth?", answer =>
             {
                 if (answer == "Allow") File.WriteAllLines(PermissionsFile, permissions.Intersect(Context.PackageManager.Permissions));
                 activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => IsGranted(p) ? Permission.Granted : Permission.Denied).ToArray());
-                activity.Resume();
+            });
+        }
+
+        /// <summary>A prompt over the activity, as an activity of its own: the one that asked is resumed, with its results, only when the last of its prompts has closed.</summary>
+        static void Prompt(Activity activity, string message, Action<string> onResult)
+        {
+            if (activity.Prompts++ == 0) activity.Pause();
+            ShowDialog(null, message, new[] { "Deny", "Allow" }, answer =>
+            {
+                onResult(answer);
+                if (--activity.Prompts == 0) activity.Resume();
             });
         }
 

@@ -23,10 +23,21 @@ namespace TSComm.Tests
         {
             using (var app = new AppSession(null, ("ANDROID_BLUETOOTH", "off")))
             {
-                app.Do("answer Allow");
                 app.Do("answer Deny");
                 app.Do("answer Allow");
-                app.Expect("== Sign in ==");
+                Assert.Single(app.Expect("> answer Allow").Split('\n'), l => l.StartsWith("-- dialog"));
+                app.Do("answer Allow");
+                Assert.DoesNotContain("dialog", app.Expect("== Sign in =="));
+                app.Do("type EntryEmail nobody@example.com");
+                app.Do("type EntryPassword " + AppSession.Password);
+                app.Do("tap LoginButton");
+                Assert.Single(app.Expect("No account exists").Split('\n'), l => l.StartsWith("-- dialog"));
+                app.Do("answer OK");
+                app.Do("type EntryEmail " + AppSession.Email);
+                app.Do("tap LoginButton");
+                app.Expect("== Help ==");
+                app.Do("back");
+                app.Expect("list listView:");
             }
         }
 
