@@ -96,6 +96,12 @@ namespace TSComm
         protected async override void OnAppearing()
         {
             base.OnAppearing();
+
+            // OnDisappearing let go of both: take them back
+            _bluetooth.ConnectionLost -= OnConnectionLost;
+            _bluetooth.ConnectionLost += OnConnectionLost;
+            SubscribeEvents();
+
             await RefreshListMain();
 
             btnReceive.Text = GetAddString();
@@ -181,7 +187,8 @@ namespace TSComm
             base.OnDisappearing();
 
             _bluetooth.ConnectionLost -= OnConnectionLost;
-            if (_bluetooth.IsConnect())
+            // a page pushed over this one keeps the connection
+            if (_bluetooth.IsConnect() && Navigation.NavigationStack.LastOrDefault() == this)
             {
                 _bluetooth.DisConnect();
             }
@@ -457,9 +464,10 @@ namespace TSComm
                     InitMsg.IsVisible = _fileList.Count == 0;
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                // The user canceled or something went wrong.
+                // Something went wrong (a canceled pick returns null).
+                await DisplayAlert(String.Word_Info, ex.Message, String.Word_OK);
             }
 
         }
@@ -930,9 +938,10 @@ namespace TSComm
 
         private void SubscribeEvents()
         {
-            //Register to receive tag updates
+            //Register to receive tag updates, once
             if (CrossNFC.IsSupported)
             {
+                CrossNFC.Current.OnMessageReceived -= Current_OnMessageReceived;
                 CrossNFC.Current.OnMessageReceived += Current_OnMessageReceived;
             }
         }

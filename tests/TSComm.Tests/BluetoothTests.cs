@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace TSComm.Tests
@@ -157,27 +159,37 @@ namespace TSComm.Tests
         [Fact]
         public void NfcTagConnectsToTheDeviceItNamesAndIsRemembered()
         {
-            using (var station = new TotalStation("receive", Path.GetTempPath()))
+            var silent = new TcpListener(IPAddress.Loopback, 0);   // an instrument that takes the link and says nothing
+            silent.Start();
+            var devices = ("ANDROID_BT_DEVICES", "TS=" + Mac + "@" + silent.LocalEndpoint);
+            string dataDir;
+            using (var app = AppSession.SignedIn(devices))   // after the help page, tags are still read
             {
-                var dataDir = AppSession.FirstStartDone();
-                using (var app = new AppSession(dataDir, ("ANDROID_BT_DEVICES", station.Device("TS", Mac))))
-                {
-                    app.Expect("== Total Station File Transfer ==");
-                    app.Do("nfc 1,Unknown Maker,a,b " + Mac);
-                    app.Do("nfc 12345678,Brimeto,a " + Mac);
-                    app.Do("nfc 12345678,Bellerio Geo,a,b " + Mac);
-                    app.Expect("Connect to Belle:2345678?");
-                    app.Do("answer Cancel");
-                    app.Do("nfc 123,Brimeto Survey,a,b " + Mac);
-                    app.Expect("Connect to Brimeto:123?");
-                    Assert.Equal(2, app.Output.Split("-- dialog: Info: Connect to").Length - 1);
-                    app.Do("answer OK");
-                    Assert.Contains("BtConnected.png", app.Expect("button btnReceive: Add from Brimeto:123"));
-                    app.Do("quit");
-                }
-                using (var app = new AppSession(dataDir, ("ANDROID_BT_DEVICES", station.Device("TS", Mac))))
-                    app.Expect("button btnReceive: Add from Brimeto:123");
+                dataDir = app.DataDir;
+                app.Do("nfc 1,Unknown Maker,a,b " + Mac);
+                app.Do("nfc 12345678,Brimeto,a " + Mac);
+                app.Do("nfc 12345678,Bellerio Geo,a,b " + Mac);
+                app.Expect("Connect to Belle:2345678?");
+                app.Do("answer Cancel");
+                app.Do("nfc 123,Brimeto Survey,a,b " + Mac);
+                app.Expect("Connect to Brimeto:123?");
+                Assert.Equal(2, app.Output.Split("-- dialog: Info: Connect to").Length - 1);
+                app.Do("answer OK");
+                Assert.Contains("BtConnected.png", app.Expect("button btnReceive: Add from Brimeto:123"));
+                app.Do("tap Help");                 // a page over the list leaves the link up
+                app.Expect("== Help ==");
+                app.Do("back");
+                app.Do("tap btnReceive");
+                app.Expect("Waiting for Brimeto:123...");
+                app.Do("nfc 123,Brimeto Survey,a,b " + Mac);   // not read while a transfer waits, then read once
+                app.Do("tap btnCancel");
+                app.Do("nfc 123,Brimeto Survey,a,b " + Mac);
+                Assert.Single(app.Expect("Connect to Brimeto:123?").Split('\n'), l => l.StartsWith("-- dialog"));
+                app.Do("quit");
             }
+            using (var app = new AppSession(dataDir, devices))
+                app.Expect("button btnReceive: Add from Brimeto:123");
+            silent.Stop();
         }
     }
 }
