@@ -275,6 +275,7 @@ namespace TSComm.Android
             var position = 0;
             int maxsize = 0;
             bool flg = true;
+            bool resync = false;
             var flag = ZDLE_Sequence.ZCRCG;
             byte[] senddata = null;
 
@@ -304,13 +305,13 @@ namespace TSComm.Android
                     {
                         size = fileData.Length - position;
                         flag = ZDLE_Sequence.ZCRCE;
-                        flg = false;
+                        flg = resync;
                     }
                     else
                     {
                         size = maxsize-2;
                         flag = ZDLE_Sequence.ZCRCQ;
-                        flg = false;
+                        flg = resync;
                     }
                 }
 
@@ -353,6 +354,7 @@ namespace TSComm.Android
                             error = commCancel(true, commService._state);
                             return false;
                         }
+                        resync = requested != position;     // the receiver waits for a ZDATA header there
                         position = requested;
                         Progress.Progress = (double)position / (double)fileData.Length;
                         global::Android.Util.Log.Info(TAG, "Progress:" + Progress.Progress.ToString());
@@ -479,7 +481,7 @@ namespace TSComm.Android
                 Progress.Progress = 1;
             }
 
-            if (!string.IsNullOrEmpty(zfileInfo.fileName))
+            if (zfileInfo != null && !string.IsNullOrEmpty(zfileInfo.fileName))
             {
                 string filename = MakeFileName(zfileInfo.fileName);
                 string dirPath = string.Empty;
@@ -735,7 +737,8 @@ namespace TSComm.Android
                         global::Android.Util.Log.Info(TAG, "CRC error detected, long pause (to make sure that no data remains in buffer), then try to resume");
                         receivedBytes.Clear();
 
-                        SendMessage(new Java.Lang.String(ZModem.BuildZRPOSFrame((int)msfile.Position)));
+                        // a broken ZFILE is asked for again (ZNAK), broken data from where it broke
+                        SendMessage(new Java.Lang.String(hdata.type == HeaderType.ZFILE ? ZModem.BuildZNACKFrame() : ZModem.BuildZRPOSFrame((int)msfile.Position)));
 
                         EndOfFrame = true;
                         FrameInProgress = false;
@@ -814,11 +817,15 @@ namespace TSComm.Android
                         {
                             if (hdata.GetIntArg() != msfile.Position)
                             {
-                                throw new Exception("Position Error: Stream is not starting from the right place!");
+                                // Stream is not starting from the right place: ask for it from there
+                                receivedBytes.Clear();
+                                SendMessage(new Java.Lang.String(ZModem.BuildZRPOSFrame((int)msfile.Position)));
                             }
-
-                            bdata = new BynaryDataSubPacketReceiver(ref msfile);
-                            FrameInProgress = true;
+                            else
+                            {
+                                bdata = new BynaryDataSubPacketReceiver(ref msfile);
+                                FrameInProgress = true;
+                            }
                         }
                         else if (hdata.type == HeaderType.ZEOF)
                         {
@@ -861,6 +868,10 @@ namespace TSComm.Android
                                 if (send_state == SendStates.ZRINIT)
                                 {
                                     send_state = SendStates.ZRPOS;
+                                }
+                                else if (send_state == SendStates.ZRPOS)
+                                {
+                                    send_state = SendStates.ZRPOSREQ;   // instead of a ZACK: go on from there
                                 }
                                 offset = hdata.args;
                             }

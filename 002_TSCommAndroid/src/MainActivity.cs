@@ -40,7 +40,7 @@ namespace TSComm.Android
             }
             catch (Exception ex)
             {
-              
+                throw;
             }
         }
        
@@ -111,6 +111,7 @@ namespace TSComm.Android
         {
             try
             {
+                progressDialog?.Dismiss();
                 base.OnDestroy();
             }
             catch (Exception ex)
@@ -151,6 +152,7 @@ namespace TSComm.Android
 
         void ShowProgressDialog(string message, EventHandler<DialogClickEventArgs> handler)
         {
+            progressDialog?.Dismiss();
             progressDialog = new ProgressDialog(this);
             progressDialog.SetMessage(message);
             progressDialog.SetCanceledOnTouchOutside(false);

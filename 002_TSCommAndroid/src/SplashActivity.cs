@@ -17,6 +17,8 @@ namespace TSComm.Android
         private const int RequestCriticalPermissionsRequest = 0;
         private const int RequestEnableBluetooth = 1;
 
+        private bool permissionsRequested;
+
         internal event EventHandler<ActivityResultEventArgs> ActivityResultEvent;
 
         protected override void OnCreate(Bundle bundle)
@@ -45,9 +47,12 @@ namespace TSComm.Android
                 };
                 foreach (string perm in permissions)
                 {
-                    if (CheckSelfPermission(perm) != Permission.Granted)
+                    // After a request, a permission with no rationale to show is denied for good:
+                    // asking again would return at once, so it no longer holds the main screen back.
+                    if (CheckSelfPermission(perm) != Permission.Granted && (!permissionsRequested || ShouldShowRequestPermissionRationale(perm)))
                     {
                         startMain = false;
+                        permissionsRequested = true;
                         // Requests the whole list, not only the missing entry. The break keeps it
                         // to one request per resume. When the dialog closes, the activity resumes
                         // and the list is checked again.

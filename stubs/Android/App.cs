@@ -67,6 +67,9 @@ namespace Android.App
 
         public void RequestPermissions(string[] permissions, int requestCode) => Phone.RequestPermissions(this, permissions, requestCode);
 
+        /// <summary>True after one denial, until the permission is granted or denied for good.</summary>
+        public bool ShouldShowRequestPermissionRationale(string permission) => !Phone.IsGranted(permission) && Phone.Denials(permission) == 1;
+
         public void StartActivityForResult(Intent intent, int requestCode) => Phone.StartActivity(this, intent, requestCode);
     }
 

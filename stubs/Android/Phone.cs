@@ -33,6 +33,7 @@ namespace StandIn
         public static string DataDir => Directory.CreateDirectory(System.Environment.GetEnvironmentVariable("ANDROID_DATA") ?? "android-data").FullName;
         internal static string AppFolder => Path.GetDirectoryName(_app?.Location ?? typeof(Phone).Assembly.Location);
         static string PermissionsFile => Path.Combine(DataDir, "permissions.txt");
+        static string DenialsFile => Path.Combine(DataDir, "denials.txt");
 
         public static Context Context { get; } = new Context();
         public static bool IsClosed { get; private set; }
@@ -159,25 +160,33 @@ namespace StandIn
 
         internal static bool IsGranted(string permission) => File.Exists(PermissionsFile) && File.ReadAllLines(PermissionsFile).Contains(permission);
 
-        /// <summary>Asks on the screen; Allow grants those of the permissions that the manifest declares.</summary>
+        internal static int Denials(string permission) => File.Exists(DenialsFile) ? File.ReadAllLines(DenialsFile).Count(p => p == permission) : 0;
+
+        /// <summary>Asks on the screen; Allow grants those of the permissions that the manifest declares.
+        /// As on Android 11, a permission denied twice is denied for good: with nothing else to ask, the
+        /// request is answered at once, with no dialog.</summary>
         internal static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
+            var ask = permissions.Where(p => !IsGranted(p) && Denials(p) < 2).ToArray();
             Prompt(activity, "Allow " + Context.PackageManager.GetApplicationLabel(null) + " to use storage, location and Bluetooth?", answer =>
             {
                 if (answer == "Allow") File.WriteAllLines(PermissionsFile, permissions.Intersect(Context.PackageManager.Permissions));
+                else File.AppendAllLines(DenialsFile, ask);
                 activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(p => IsGranted(p) ? Permission.Granted : Permission.Denied).ToArray());
-            });
+            }, ask.Length == 0);
         }
 
         /// <summary>A prompt over the activity, as an activity of its own: the one that asked is resumed, with its results, only when the last of its prompts has closed.</summary>
-        static void Prompt(Activity activity, string message, Action<string> onResult)
+        static void Prompt(Activity activity, string message, Action<string> onResult, bool answeredAtOnce = false)
         {
             if (activity.Prompts++ == 0) activity.Pause();
-            ShowDialog(null, message, new[] { "Deny", "Allow" }, answer =>
+            Action<string> close = answer =>
             {
                 onResult(answer);
                 if (--activity.Prompts == 0) activity.Resume();
-            });
+            };
+            if (answeredAtOnce) Looper.MainLooper.Post(() => close("Deny"));
+            else ShowDialog(null, message, new[] { "Deny", "Allow" }, close);
         }
 
         internal static Dialog ShowDialog(string title, string message, string[] buttons, Action<string> onAnswer)

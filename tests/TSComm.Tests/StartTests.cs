@@ -16,6 +16,12 @@ namespace TSComm.Tests
                 Assert.Contains("menu: Bluetooth Connection | Help | Feedback | Sign out | About", screen);
                 Assert.DoesNotContain("dialog", screen);
             }
+            using (var app = new AppSession())
+            {
+                app.Do("answer Deny");
+                app.Do("answer Deny");      // denied for good: the app goes on without
+                app.Expect("== Sign in ==");
+            }
         }
 
         [Fact]

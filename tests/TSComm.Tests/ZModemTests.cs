@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Looper = Android.OS.Looper;
@@ -102,6 +104,57 @@ namespace TSComm.Tests
             Assert.Equal(new[] { 17 }, Enumerable.Range(0, raised.Length).Where(n => raised[n].close));
         }
 
+        /// <summary>A link to port that flips a bit of byte flipAt of what goes up (to the station) or down, as line noise would.</summary>
+        static string Noisy(int port, int flipAt, bool up)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                using (var phone = await listener.AcceptTcpClientAsync())
+                using (var station = new TcpClient("127.0.0.1", port))
+                {
+                    listener.Stop();
+                    async Task Pump(NetworkStream from, NetworkStream to, bool flip)
+                    {
+                        var buf = new byte[4096];
+                        for (int n, seen = 0; (n = await from.ReadAsync(buf)) > 0; seen += n)
+                        {
+                            if (flip && flipAt >= seen && flipAt < seen + n) buf[flipAt - seen] ^= 1;
+                            await to.WriteAsync(buf, 0, n);
+                        }
+                    }
+                    await Task.WhenAny(Pump(phone.GetStream(), station.GetStream(), up), Pump(station.GetStream(), phone.GetStream(), !up));
+                }
+            });
+            return "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>A sender that waits for each answer of the phone, then sends its next bytes; it keeps the link up.</summary>
+        static string Sender(params (string Answer, byte[] Then)[] steps)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                using (var phone = await listener.AcceptTcpClientAsync())
+                {
+                    listener.Stop();
+                    var got = "";
+                    var buf = new byte[4096];
+                    foreach (var (answer, then) in steps)
+                    {
+                        for (int n; !got.Contains(answer); got += Encoding.Latin1.GetString(buf, 0, n))
+                            if ((n = await phone.GetStream().ReadAsync(buf)) == 0) return;
+                        got = got.Substring(got.IndexOf(answer) + answer.Length);
+                        await phone.GetStream().WriteAsync(then);
+                    }
+                    while (await phone.GetStream().ReadAsync(buf) > 0) { }   // the phone ends the link
+                }
+            });
+            return "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
         [Fact]
         public async Task AppSendsToRzAndReceivesFromSzOverTheBluetoothLink()
         {
@@ -117,23 +170,47 @@ namespace TSComm.Tests
                 {
                     Environment.SetEnvironmentVariable("ANDROID_DATA", Path.Combine(dir, "phone"));
                     Directory.CreateDirectory(Path.Combine(dir, "phone"));
-                    Environment.SetEnvironmentVariable("ANDROID_BT_DEVICES", rz.Device("RZ", "00:00:00:00:00:01") + ";" + sz.Device("SZ", "00:00:00:00:00:02"));
                     if (Looper.MainLooper == null) Phone.Boot();
                     var comm = new IBluetoothCommunication_Android();
                     var (bar, label) = Phone.Invoke(() => (new ProgressBar(), new Label()));
+                    async Task<T> Over<T>(string address, Func<Task<T>> transfer)
+                    {
+                        Phone.Invoke(() => comm.DisConnect());
+                        Environment.SetEnvironmentVariable("ANDROID_BT_DEVICES", "TS=00:00:00:00:00:01@" + address);
+                        Assert.True(await Phone.InvokeAsync(() => { comm.Setup(); return comm.Connect("00:00:00:00:00:01"); }));
+                        var done = Phone.InvokeAsync(transfer);
+                        Assert.Same(done, await Task.WhenAny(done, Task.Delay(30000)));
+                        return await done;
+                    }
 
-                    Assert.True(await Phone.InvokeAsync(() => { comm.Setup(); return comm.Connect("00:00:00:00:00:01"); }));
-                    Assert.True(await Phone.InvokeAsync(() => Task.Run(() => comm.Send("points.csv", data, bar))));
-                    Assert.Equal(1.0, bar.Progress);
-                    Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "in", "points.csv")));
+                    // a clean link, then one whose noise breaks a data subpacket: rz asks for it again with a ZRPOS
+                    foreach (var link in new[] { "127.0.0.1:" + rz.Port, Noisy(rz.Port, 1500, true) })
+                    {
+                        File.Delete(Path.Combine(dir, "in", "points.csv"));
+                        Assert.True(await Over(link, () => Task.Run(() => comm.Send("points.csv", data, bar))));
+                        Assert.Equal(1.0, bar.Progress);
+                        Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "in", "points.csv")));
+                    }
 
-                    Phone.Invoke(() => comm.DisConnect());
-                    Assert.True(await Phone.InvokeAsync(() => comm.Connect("00:00:00:00:00:02")));
-                    var path = await Phone.InvokeAsync(() => comm.Recv(bar, label));
+                    var path = await Over("127.0.0.1:" + sz.Port, () => comm.Recv(bar, label));
                     Assert.Equal(Path.Combine(dir, "phone", "files", "Download"), Path.GetDirectoryName(path));
                     Assert.Matches(@"^job_\d{6}\.csv$", Path.GetFileName(path));
                     Assert.Equal(data, File.ReadAllBytes(path));
                     Assert.Equal((1.0, "job.csv"), (bar.Progress, label.Text));
+                    // noise in the ZFILE subpacket: the phone asks for the ZFILE again
+                    Assert.Equal(data, File.ReadAllBytes(await Over(Noisy(sz.Port, 60, false), () => comm.Recv(bar, label))));
+
+                    // a sender whose data header is not where the stream is gets a ZRPOS to go on from there;
+                    // one that has no file to send ends the session with no file
+                    var text = Encoding.ASCII.GetBytes(string.Join("\r\n", Enumerable.Range(1, 80).Select(n => $"P{n},{n * 1.5},100.0")));
+                    var zrinit = ZModem.BuildZRINITFrame(ZRINIT_Header_ZF0.CANBREAK, 1024);
+                    var zrpos = ZModem.BuildZRPOSFrame(0);
+                    path = await Over(Sender((zrinit, ZModem.BuildZFILEFrame("job.csv", text.Length)),
+                        (zrpos, ZModem.BuildZDATAFrame(BitConverter.GetBytes(5), text.Skip(5).ToArray(), ZDLE_Sequence.ZCRCW, true)),
+                        (zrpos, ZModem.BuildZDATAFrame(new byte[4], text, ZDLE_Sequence.ZCRCE, true).Concat(ZModem.BuildZEOFHexFrame(text.Length)).ToArray()),
+                        (zrinit, Encoding.ASCII.GetBytes(ZModem.BuildZFINFrame()))), () => comm.Recv(bar, label));
+                    Assert.Equal(text, File.ReadAllBytes(path));
+                    Assert.Null(await Over(Sender((zrinit, Encoding.ASCII.GetBytes(ZModem.BuildZFINFrame()))), () => comm.Recv(bar, label)));
                     Phone.Invoke(() => comm.DisConnect());
                 }
                 finally
