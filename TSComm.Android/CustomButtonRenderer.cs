@@ -25,7 +25,7 @@ namespace TSComm.Android
             {
                 // Below API level 18 the button draws in software so the blur mask and text shadow
                 // below render.
-                if ((int)Build.VERSION.SdkInt < 18)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.JellyBeanMr2)
                 {
                     SetLayerType(LayerType.Software, null);
                 }

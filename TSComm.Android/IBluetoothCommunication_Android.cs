@@ -53,7 +53,7 @@ namespace TSComm.Android
         public const int MESSAGE_READ = 2;
         public const int MESSAGE_WRITE = 3;
         public const int MESSAGE_DEVICE_NAME = 4;
-        public const int MESSAGE_TOAST = 5;
+        public const int MESSAGE_CONNECTION_LOST = 5;
 
         private const int MAXSIZE = 1024;
 
@@ -114,7 +114,7 @@ namespace TSComm.Android
                             bluetoothComm.DataReceived();
                         }
                         break;
-                    case MESSAGE_STATE_CHANGE + 4:
+                    case MESSAGE_CONNECTION_LOST:
                         bluetoothComm.OnConnectionLost(new EventArgs());
                         break;
                 }
@@ -485,7 +485,7 @@ namespace TSComm.Android
             {
                 string filename = MakeFileName(zfileInfo.fileName);
                 string dirPath = string.Empty;
-                if ((int)global::Android.OS.Build.VERSION.SdkInt >= 29)
+                if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.Q)
                 {
                     dirPath = Xamarin.Forms.Forms.Context.GetExternalFilesDir(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath;
                 }
@@ -699,7 +699,7 @@ namespace TSComm.Android
                     ch = receivedBytes.Dequeue();
                 }
 
-                if (ch == 0x18)
+                if (ch == CAN)
                 {
                     if (count == 0)
                     {
@@ -707,7 +707,7 @@ namespace TSComm.Android
                     }
                     else
                     {
-                        if (last == 0x18)
+                        if (last == CAN)
                         {
                             count++;
                         }

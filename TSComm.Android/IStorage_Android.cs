@@ -15,7 +15,7 @@ namespace TSComm.Android
         /// </summary>
         string GetFolder()
         {
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 29)
+            if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.Q)
             {
                 return Xamarin.Forms.Forms.Context.GetExternalFilesDir(global::Android.OS.Environment.DirectoryDownloads).AbsolutePath;
             }

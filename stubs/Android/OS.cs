@@ -95,7 +95,7 @@ namespace Android.OS
 
     public sealed class Bundle : Java.Lang.Object { }
 
-    public enum BuildVersionCodes { M = 23, R = 30 }
+    public enum BuildVersionCodes { JellyBeanMr2 = 18, M = 23, Q = 29, R = 30 }
 
     public static class Build
     {
