@@ -96,8 +96,7 @@ namespace TSComm.Android
             // Converts the size to pixels: FontSize 14 at density 2 gives 28.5.
             textPaint.TextSize = (float)(button.FontSize * metrics.Density) + 0.5f;
             textPaint.Color = button.TextColor.ToAndroid();
-            var t = button.FontAttributes == FontAttributes.Bold ? Typeface.DefaultBold : Typeface.Default;
-            textPaint.SetTypeface(t);
+            textPaint.SetTypeface(button.FontAttributes == FontAttributes.Bold ? Typeface.DefaultBold : Typeface.Default);
             textPaint.AntiAlias = true;
 
             float x = (Width - textPaint.MeasureText(button.Text)) / 2;
@@ -111,7 +110,7 @@ namespace TSComm.Android
             float elevation = 8f;
             RectF topRectangle = new RectF(0, 0, Width, Height - elevation);
             RectF backgroundRectangle = new RectF(0, elevation, Width, Height - elevation / 2);
-            float cornerRadius = (((CustomButton)Element).BorderRadius * metrics.Density);
+            float cornerRadius = button.BorderRadius * metrics.Density;
             // Order matters: shadow first so the face covers it, then text and outline. The
             // pressed overlay comes last so it also darkens the text.
             canvas.DrawRoundRect(backgroundRectangle, cornerRadius, cornerRadius, shadowPaint);
@@ -160,8 +159,7 @@ namespace TSComm.Android
             Paint textPaint = new Paint();
             textPaint.TextSize = (float)(button.FontSize * metrics.Density) + 0.5f;
             textPaint.Color = button.TextColor.ToAndroid();
-            var t = button.FontAttributes == FontAttributes.Bold ? Typeface.DefaultBold : Typeface.Default;
-            textPaint.SetTypeface(t);
+            textPaint.SetTypeface(button.FontAttributes == FontAttributes.Bold ? Typeface.DefaultBold : Typeface.Default);
             textPaint.SetShadowLayer(2, 2, 2, global::Android.Graphics.Color.Argb(150, 0, 0, 0));
             textPaint.AntiAlias = true;
 
@@ -170,7 +168,6 @@ namespace TSComm.Android
             float y = Height / 2 + (textMetrics.Descent - textMetrics.Ascent) / 2 - textMetrics.Descent;
 
             RectF topRectangle = new RectF(0, 0, Width, Height);
-            var cornerRadius = button.BorderRadius;
             canvas.DrawRect(topRectangle, paint);
 
             canvas.DrawText(button.Text, x, y, textPaint);

@@ -254,9 +254,7 @@ namespace TSComm.Android
             }
 
             
-            byte[] sends = null;
-
-            sends = BuildZFILEFrame(fileName, fileData.Length);
+            byte[] sends = BuildZFILEFrame(fileName, fileData.Length);
             SendMessage(sends);
 
             reached = false;
@@ -356,7 +354,7 @@ namespace TSComm.Android
                         }
                         resync = requested != position;     // the receiver waits for a ZDATA header there
                         position = requested;
-                        Progress.Progress = (double)position / (double)fileData.Length;
+                        Progress.Progress = (double)position / fileData.Length;
                         global::Android.Util.Log.Info(TAG, "Progress:" + Progress.Progress.ToString());
 
                         break;
@@ -454,8 +452,7 @@ namespace TSComm.Android
                 {
                     label.Text = zfileInfo.fileName;
 
-                    double progres = (double)msfile.Length / zfileInfo.size;
-                    Progress.Progress = progres;
+                    Progress.Progress = (double)msfile.Length / zfileInfo.size;
 
                 }
 

@@ -127,10 +127,9 @@ namespace TSComm.Android
             {
                 confirmation = App.ConnectDeviceMsg;
             }
-            EventHandler<DialogClickEventArgs> progressFunction = null;
             if (isVisible)
             {
-                ShowProgressDialog(confirmation, progressFunction);
+                ShowProgressDialog(confirmation, null);
             }
             else
             {

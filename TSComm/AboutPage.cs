@@ -15,7 +15,6 @@ namespace TSComm
 
             Title = Resx.String.Word_About;
             IUserconfig iPU = DependencyService.Get<IUserconfig>();
-            string pName = iPU.getProgramName();
             string version = iPU.getVersion();
             string build = iPU.getBuildVersion();
 

@@ -477,9 +477,6 @@ namespace TSComm
             string _path = Path.GetFileName(_filepath);
             string filename = _filepath;
 
-            IDropbox idropbox = DependencyService.Get<IDropbox>();
-            IGoogleDrive gdrive = DependencyService.Get<IGoogleDrive>();
-
             // Deal with entry none input
             if (string.IsNullOrEmpty(entryFileName.Text))
             {
@@ -970,10 +967,6 @@ namespace TSComm
                 {
                     return;
                 }
-
-                var serial = Plugin.NFC.NFCUtils.ByteArrayToHexString(tagInfo.Identifier, ":");
-                if (!string.IsNullOrWhiteSpace(serial))
-                    string.Format("Tag [{0}]", serial);
 
                 if (tagInfo.IsSupported && !tagInfo.IsEmpty)
                 {

@@ -30,7 +30,6 @@ namespace Android.Nfc
     {
         public const string ActionNdefDiscovered = "android.nfc.action.NDEF_DISCOVERED";
         public const string ExtraNdefMessages = "android.nfc.extra.NDEF_MESSAGES";
-        public const string ExtraId = "android.nfc.extra.ID";
     }
 }
 
@@ -50,7 +49,6 @@ namespace Plugin.NFC
 
     public interface ITagInfo
     {
-        byte[] Identifier { get; }
         bool IsSupported { get; }
         bool IsEmpty { get; }
         NFCNdefRecord[] Records { get; }
@@ -94,7 +92,6 @@ namespace Plugin.NFC
                 var records = intent.GetParcelableExtra<Android.Nfc.NdefRecord[]>(Android.Nfc.NfcAdapter.ExtraNdefMessages);
                 OnMessageReceived?.Invoke(new TagInfo
                 {
-                    Identifier = intent.GetParcelableExtra<byte[]>(Android.Nfc.NfcAdapter.ExtraId) ?? new byte[0],
                     Records = records.Select(ToRecord).ToArray(),
                 });
             }
@@ -124,7 +121,6 @@ namespace Plugin.NFC
 
         sealed class TagInfo : ITagInfo
         {
-            public byte[] Identifier { get; set; }
             public bool IsSupported => true;
             public bool IsEmpty => Records.Length == 0;
             public NFCNdefRecord[] Records { get; set; }
