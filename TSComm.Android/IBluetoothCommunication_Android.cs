@@ -272,9 +272,9 @@ namespace TSComm.Android
             int size = 0;
             var position = 0;
             int maxsize = 0;
-            bool flg = true;
+            bool withHeader = true;
             bool resync = false;
-            var flag = ZDLE_Sequence.ZCRCG;
+            var frameEnd = ZDLE_Sequence.ZCRCG;
             byte[] senddata = null;
 
             maxsize = BitConverter.ToInt16(sendSize, 0);
@@ -287,29 +287,29 @@ namespace TSComm.Android
                 {
                     if (fileData.Length - position < maxsize)
                     {
-                        flag = ZDLE_Sequence.ZCRCE;
+                        frameEnd = ZDLE_Sequence.ZCRCE;
                         size = fileData.Length - position;
                     }
                     else
                     {
-                        flag = ZDLE_Sequence.ZCRCG;
+                        frameEnd = ZDLE_Sequence.ZCRCG;
                         size = maxsize-2;
                     }
-                    flg = true;
+                    withHeader = true;
                 }
                 else
                 {
                     if (fileData.Length - position<maxsize)
                     {
                         size = fileData.Length - position;
-                        flag = ZDLE_Sequence.ZCRCE;
-                        flg = resync;
+                        frameEnd = ZDLE_Sequence.ZCRCE;
+                        withHeader = resync;
                     }
                     else
                     {
                         size = maxsize-2;
-                        flag = ZDLE_Sequence.ZCRCQ;
-                        flg = resync;
+                        frameEnd = ZDLE_Sequence.ZCRCQ;
+                        withHeader = resync;
                     }
                 }
 
@@ -319,7 +319,7 @@ namespace TSComm.Android
                     senbuf[n] = fileData[n + position];
             }
 
-                senddata = ZModem.BuildZDATAFrame(offset, senbuf, flag, flg);
+                senddata = ZModem.BuildZDATAFrame(offset, senbuf, frameEnd, withHeader);
 
                 if (cancel || (send_state == SendStates.ZCAN) || (commService._state == STATE_NONE))
                 {
@@ -333,7 +333,7 @@ namespace TSComm.Android
                 position += size;
 
 
-                while (flag == ZDLE_Sequence.ZCRCQ)
+                while (frameEnd == ZDLE_Sequence.ZCRCQ)
                 {
                     if (cancel || (send_state == SendStates.ZCAN) || (commService._state == STATE_NONE))
                     {

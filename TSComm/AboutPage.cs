@@ -14,9 +14,9 @@ namespace TSComm
             _privacyURL = "https://www.vendor.example/english/privacy.html";
 
             Title = Resx.String.Word_About;
-            IUserconfig iPU = DependencyService.Get<IUserconfig>();
-            string version = iPU.getVersion();
-            string build = iPU.getBuildVersion();
+            IUserconfig userconfig = DependencyService.Get<IUserconfig>();
+            string version = userconfig.getVersion();
+            string build = userconfig.getBuildVersion();
 
             // Icon
             var iconsource = new Image() { Aspect = Aspect.AspectFit, Source = "iconMedium.png" };

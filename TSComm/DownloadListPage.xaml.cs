@@ -240,10 +240,10 @@ namespace TSComm
                             return;
                         }
 
-                        string path = Path.GetExtension(item.FilePath);
-                        path = path.ToLower();
+                        string extension = Path.GetExtension(item.FilePath);
+                        extension = extension.ToLower();
 
-                        if (path != ".txt" && path != ".csv")
+                        if (extension != ".txt" && extension != ".csv")
                         {
                             await DisplayAlert(String.Word_Info, String.Msg_ErrorInvaildFormat, String.Word_OK);
                             ((ListView)sender).SelectedItem = null;
@@ -474,34 +474,34 @@ namespace TSComm
 
         private async void OnButtonRenameOK(object sender, EventArgs e)
         {
-            string _path = Path.GetFileName(_filepath);
-            string filename = _filepath;
+            string fileName = Path.GetFileName(_filepath);
+            string filePath = _filepath;
 
             // Deal with entry none input
             if (string.IsNullOrEmpty(entryFileName.Text))
             {
                 await DisplayAlert(String.Word_Info, String.Msg_FileNameEmpty, String.Word_OK);
-                entryFileName.Text = _path;
+                entryFileName.Text = fileName;
                 return;
             }
 
-            if (_path != entryFileName.Text)
+            if (fileName != entryFileName.Text)
             {
                 // Isn't same name
                 // Check filename
-                filename = _iStorage.RenameFile(_filepath, entryFileName.Text);
-                if (filename == null)
+                filePath = _iStorage.RenameFile(_filepath, entryFileName.Text);
+                if (filePath == null)
                 {
                     //display file exists
                     await DisplayAlert(String.Word_Info, String.Msg_FileAlreadyExists, String.Word_OK);
-                    entryFileName.Text = _path;
+                    entryFileName.Text = fileName;
                     return;
                 }
             }
 
             // refresh android drop file list
 
-            _iStorage.ScanFile(filename);
+            _iStorage.ScanFile(filePath);
 
             _display.EnableSleepMode();
 
@@ -855,18 +855,18 @@ namespace TSComm
             config.SetTIDLoginTime(null);
 
 
-            IBrimetoID res = DependencyService.Get<IBrimetoID>();
-            res.Logout();
-            await res.WebLogout();
+            IBrimetoID tid = DependencyService.Get<IBrimetoID>();
+            tid.Logout();
+            await tid.WebLogout();
 
             ToolbarSetup(_bluetooth.IsConnect());
         }
 
         async void TIDSignin()
         {
-            IBrimetoID res = DependencyService.Get<IBrimetoID>();
+            IBrimetoID tid = DependencyService.Get<IBrimetoID>();
 
-            string result = await res.WebLogin();
+            string result = await tid.WebLogin();
             if (string.IsNullOrEmpty(result))
             {
                 IUserconfig config = DependencyService.Get<IUserconfig>();
