@@ -88,7 +88,7 @@ namespace ZModem_Protocol
         static string HexHeader(HeaderType type, byte[] args)
         {
             var h = new byte[] { (byte)type, args[0], args[1], args[2], args[3] };
-            var sb = new StringBuilder("**\u0018B");
+            var sb = new StringBuilder("**").Append((char)ZDLE).Append('B');
             foreach (var b in h)
             {
                 sb.Append(b.ToString("x2"));
