@@ -10,7 +10,7 @@ namespace Com.Calrera.BluetoothCommunication
 {
     /// <summary>
     /// The serial-port (SPP) link to a total station: connects on its own thread, then a read thread
-    /// posts what arrives to the handler (MESSAGE_READ, the bytes in Obj) and a lost link as message 5.
+    /// posts what arrives to the handler (MESSAGE_READ, the bytes in Obj) and a lost link as MESSAGE_CONNECTION_LOST.
     /// </summary>
     public class BluetoothCommunication
     {
